@@ -7,6 +7,7 @@
  * form.Invoke.
  */
 using System;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -19,7 +20,7 @@ using System.Windows.Forms;
 internal static class DaldeviaLauncher {
     private static readonly string Folder = AppDomain.CurrentDomain.BaseDirectory;
     private static readonly string Resources = Path.Combine(Folder, "data.zip");
-    private const string UpdateRoot = "https://updates.example/atualizador-windows-860/";
+    private static readonly string UpdateRoot = ConfigurationManager.AppSettings["UpdateRoot"] ?? "https://updates.example/atualizador-windows-860/";
     /// <summary>
     /// Upper bound on the download size, 350 MiB, which is 367001600 bytes.
     /// </summary>
