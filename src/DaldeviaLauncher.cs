@@ -112,8 +112,7 @@ internal static class DaldeviaLauncher {
                 // A stream that ends early leaves total below length and is rejected.
                 if (total != length) throw new EndOfStreamException();
             }
-            string expected = Hash(temp);
-            if (expected != remote) throw new InvalidDataException("A verificação da atualização falhou.");
+            if (Hash(temp) != remote) throw new InvalidDataException("A verificação da atualização falhou.");
             // After either Replace or Move the temp file no longer exists, so the finally block
             // deletes it only on failure.
             if (File.Exists(Resources)) File.Replace(temp, Resources, null); else File.Move(temp, Resources);
